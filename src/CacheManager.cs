@@ -135,9 +135,9 @@ namespace DiskQueue
             // 如果文件写满了，他会主动结束
             if (writingFile.AppendMsg(data) == Constant.FILE_WRITEOVER)
             {
-                // The rejected message is not retried on the new segment, and true is still
-                // returned.
+                // The rejected message goes into the fresh segment.
                 fileWriteOver();
+                writingFile.AppendMsg(data);
             }
             return true;
         }

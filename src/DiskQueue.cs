@@ -79,18 +79,17 @@ namespace DiskQueue
         {
             List<CachedMessage> msgs;
             List<T> ret = new List<T>();
-            // Only the read is locked. SetSuccess below runs outside it and can race with another
-            // Pull.
+            // The read and its acknowledgement share one lock, so no other Pull reads the batch again.
             lock (this)
             {
                 msgs = manager.GetCacheData(count);
+                if (msgs.Count == 0)
+                {
+                    return ret;
+                }
+                // 处完一次批量数据设置成功
+                manager.SetSuccess(msgs);
             }
-            if (msgs.Count == 0)
-            {
-                return ret;
-            }
-            // 处完一次批量数据设置成功
-            manager.SetSuccess(msgs);
             msgs.ForEach(
                 msg =>
                 {

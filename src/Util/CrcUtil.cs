@@ -35,8 +35,6 @@ namespace DiskQueue.Util
 
             protected override void HashCore(byte[] array, int ibStart, int cbSize)
             {
-                _currentCrc ^= 0xFFFFFFFF;
-
                 for (int i = ibStart; i < ibStart + cbSize; i++)
                 {
                     // Standard reflected CRC-32 table step, one byte at a time.
@@ -75,9 +73,7 @@ namespace DiskQueue.Util
 
             public uint Compute(byte[] data)
             {
-                // Calls HashFinal directly without hashing the data argument. The result depends
-                // only on the initial register value, not on the bytes.
-                return ~BitConverter.ToUInt32(HashFinal());
+                return BitConverter.ToUInt32(ComputeHash(data));
             }
         }
 }
