@@ -6,7 +6,8 @@ namespace DiskQueue
 {
     /// <summary>
     /// Drives one read segment and one write segment inside a single cache directory. Segments are
-    /// picked by file write time, so the oldest file is read first and the newest is appended to.
+    /// picked by file name, a creation timestamp, so the oldest file is read first and the newest
+    /// is appended to.
     /// </summary>
     class CacheManager
     {
@@ -135,15 +136,19 @@ namespace DiskQueue
             // 如果文件写满了，他会主动结束
             if (writingFile.AppendMsg(data) == Constant.FILE_WRITEOVER)
             {
-                // The rejected message goes into the fresh segment.
+                // The rejected message goes into the fresh segment. One too big for a whole
+                // segment is rejected there too, and false comes back.
                 fileWriteOver();
-                writingFile.AppendMsg(data);
+                return writingFile.AppendMsg(data) == Constant.FILE_OK;
             }
             return true;
         }
         public void setStatus(List<CachedMessage> successCaches)
         {
-
+            if (readingFile == null)
+            {
+                return;
+            }
 
             // An empty batch on a segment already marked full means nothing is left to
             // acknowledge, so the file is deleted.
@@ -354,10 +359,9 @@ namespace DiskQueue
             string ? newFile = null;
             try
             {
-                 // Only IOException is handled. Other exceptions, such as a corrupt archive, reach
-                 // the caller.
+                 // Any failure, such as a corrupt archive, moves the archive aside.
                  newFile = CommonUtil.UnZip(file);
-            }catch (IOException e)
+            }catch (Exception e)
             {
                 Log.Error($"uzip file error: {file},Execption:{e}");
                 moveCacheToErr(file);

@@ -59,8 +59,7 @@ namespace DiskQueue
                 // threads.
                 lock (this)
                 {
-                    manager.InsertData(new CachedMessage(byts));
-                    return true;
+                    return manager.InsertData(new CachedMessage(byts));
                 }
             }
             catch (Exception e)
@@ -79,6 +78,11 @@ namespace DiskQueue
         {
             List<CachedMessage> msgs;
             List<T> ret = new List<T>();
+            if (OnDeseria == null)
+            {
+                Log.Error("queue " + name + "  ：deseria method is not init!");
+                return ret;
+            }
             // The read and its acknowledgement share one lock, so no other Pull reads the batch again.
             lock (this)
             {
@@ -87,20 +91,22 @@ namespace DiskQueue
                 {
                     return ret;
                 }
+                // A batch is acknowledged only after it is deserialised, so a throwing deserialiser
+                // leaves it in the queue.
+                msgs.ForEach(
+                    msg =>
+                    {
+                        // Empty payloads are skipped, so a pushed zero-length array never comes back
+                        // out.
+                        if (msg.Len > 0)
+                        {
+                            ret.Add(OnDeseria(msg.Contents));
+                        }
+                    }
+                );
                 // 处完一次批量数据设置成功
                 manager.SetSuccess(msgs);
             }
-            msgs.ForEach(
-                msg =>
-                {
-                    // Empty payloads are skipped, so a pushed zero-length array never comes back
-                    // out.
-                    if (msg.Len > 0)
-                    {
-                        ret.Add(OnDeseria(msg.Contents));
-                    }
-                }
-            );
 
             // 如果读完一次批量数据不足批量数量， 继续读取， 直至批量数据处理完
             if (ret.Count < count)

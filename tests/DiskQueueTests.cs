@@ -57,6 +57,30 @@ namespace DiskQueue.Tests
             Assert.Equal(new[] { "a", "b" }, first.Pull(2));
 
             Assert.Equal(new[] { "c", "d" }, NewQueue(path).Pull(10));
+
+            // Acknowledging records rewrites the first segment after the second was last written.
+            var segments = Path.Combine(root, "restart-segments");
+            var items = Enumerable.Range(0, 150).Select(i => i + new string('x', 100000)).ToList();
+            var before = NewQueue(segments);
+            items.ForEach(item => before.Push(item));
+            Thread.Sleep(100);
+            Assert.Equal(items.Take(10), before.Pull(10));
+            Assert.Equal(items.Skip(10), NewQueue(segments).Pull(1000));
+        }
+
+        [Fact]
+        public void PullKeepsRecordsItCannotDeserialise()
+        {
+            var queue = new DiskQueue<string>(Path.Combine(root, "deseria"));
+            queue.RegistObjType(item => Encoding.UTF8.GetBytes(item), null);
+            queue.Push("a");
+            queue.Push("b");
+            Assert.Empty(queue.Pull(2));
+
+            var calls = 0;
+            queue.RegistObjType(item => Encoding.UTF8.GetBytes(item), byts => calls++ == 0 ? throw new InvalidDataException() : Encoding.UTF8.GetString(byts));
+            Assert.Throws<InvalidDataException>(() => queue.Pull(2));
+            Assert.Equal(new[] { "a", "b" }, queue.Pull(2));
         }
 
         [Fact]
@@ -100,7 +124,8 @@ namespace DiskQueue.Tests
             queue.Push("world");
             OverwriteSegment(path, 1012, Encoding.ASCII.GetBytes("J"));
 
-            Assert.Equal(new[] { "world" }, queue.Pull(5));
+            // The damaged record takes no slot of the count.
+            Assert.Equal(new[] { "world" }, queue.Pull(1));
         }
 
         [Fact]
@@ -113,6 +138,7 @@ namespace DiskQueue.Tests
             Assert.NotEmpty(Directory.GetFiles(path, "*.zp"));
 
             Assert.Equal(items, queue.Pull(1000));
+            Assert.False(queue.Push(new string('x', 10 * 1024 * 1024)));
         }
 
         [Fact]

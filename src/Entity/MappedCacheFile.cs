@@ -134,11 +134,15 @@ namespace DiskQueue.Entity
                 for (int i = 0; i < count; i++)
                 {
                     CachedMessage msg = this.GetMsg(ref readPos);
-                    // Records already dealt with or failing the checksum are skipped, but they
-                    // still use up one slot of the requested count.
+                    // Records already dealt with or failing the checksum are skipped and use up no
+                    // slot of the requested count.
                     if (msg.Status == Constant.MSG_STATUS_NEW)
                     {
                         ret.Add(msg);
+                    }
+                    else
+                    {
+                        count++;
                     }
                     // This stops after adding a marker. Markers have status 0 so they get added,
                     // and the manager strips them off.

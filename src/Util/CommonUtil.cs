@@ -166,16 +166,14 @@ namespace DiskQueue.Util
         /// <returns></returns>
         internal static string? GetOldestFile(DirectoryInfo directoryInfo)
         {
-            // Ties keep the first file enumerated. Segments written within the same timestamp tick
-            // can be read out of order.
+            // Segment names are creation timestamps, so the smallest name is the oldest segment.
+            // The write time is no guide, since acknowledging records rewrites a segment.
             FileInfo oldestFile = null;
-            DateTime oldestTime = DateTime.MaxValue;
             foreach (FileInfo file in directoryInfo.EnumerateFiles())
             {
-                if (file.LastWriteTime < oldestTime)
+                if (oldestFile == null || String.CompareOrdinal(file.Name, oldestFile.Name) < 0)
                 {
                     oldestFile = file;
-                    oldestTime = file.LastWriteTime;
                 }
             }
             if (oldestFile != null)
@@ -205,13 +203,11 @@ namespace DiskQueue.Util
         internal static string? GetNewestFile(DirectoryInfo directoryInfo)
         {
             FileInfo newestFile = null;
-            DateTime newestTime = DateTime.MinValue;
             foreach (FileInfo file in directoryInfo.EnumerateFiles())
             {
-                if (file.LastWriteTime > newestTime)
+                if (newestFile == null || String.CompareOrdinal(file.Name, newestFile.Name) > 0)
                 {
                     newestFile = file;
-                    newestTime = file.LastWriteTime;
                 }
             }
             if (newestFile != null)
