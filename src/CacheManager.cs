@@ -18,9 +18,9 @@ namespace DiskQueue
 
         private String? currentWriteFile, currentReadFile;
 
-        private object _loker = new object();
+        private object _locker = new object();
 
-        private bool lastWritedFile = false;
+        private bool newestFileChecked = false;
 
         private MappedCacheFile? readingFile, writingFile;
 
@@ -48,9 +48,9 @@ namespace DiskQueue
         {
             // Captured before the lookup so a freshly chosen read file always gets a new mapping,
             // even if a stale readingFile is still set.
-            var newBool = currentReadFile == null;
+            var isNewReadFile = currentReadFile == null;
             // 读文件地址为空时，从缓存目录中找到最老的文件开始读
-            if (newBool)
+            if (isNewReadFile)
             {
                 // 读文件地址为空，找到最老的写文件并解压
                 currentReadFile = CommonUtil.GetOldestFile(cacheDirectoryInfo);
@@ -71,7 +71,7 @@ namespace DiskQueue
                 }
             }
             // 如果文件没创建就创建，创建失败则返回默认
-            if (newBool || readingFile == null)
+            if (isNewReadFile || readingFile == null)
             {
                 readingFile = getMappedCacheFile(currentReadFile);
                 // A file that could not be mapped has already been moved to the error folder by
@@ -257,13 +257,13 @@ namespace DiskQueue
 
         private void checkWritingFile()
         {
-            lock (_loker)
+            lock (_locker)
             {
                 if (String.IsNullOrEmpty(currentWriteFile))
                 {
                     // Only the first call after start-up reuses the newest existing file. Every
                     // later call creates a new timestamped file.
-                    if (!lastWritedFile)
+                    if (!newestFileChecked)
                     {
 
                         // 尝试获取最新的文件
@@ -275,7 +275,7 @@ namespace DiskQueue
                         {
                             currentWriteFile = getNewWriteFile();
                         }
-                        lastWritedFile = true;
+                        newestFileChecked = true;
 
                     }
                     // 新生成文件地址

@@ -103,8 +103,8 @@ namespace DiskQueue.Util
                     {
                         // The entry keeps the original segment name, so extraction restores the
                         // same ".cache" file name.
-                        var tmp = archive.CreateEntry(Path.GetFileName(currentWriteFile));
-                        using (var entryStream = tmp.Open())
+                        var entry = archive.CreateEntry(Path.GetFileName(currentWriteFile));
+                        using (var entryStream = entry.Open())
                         {
                                 sourceFileStream.CopyTo(entryStream);
                         }
