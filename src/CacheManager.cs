@@ -111,7 +111,7 @@ namespace DiskQueue
                 }
                 // Marker entries carry no payload and must not reach the caller. Real messages
                 // always have FileStatus 0.
-                if (lastmsg.FileStatus != 0)
+                if (lastmsg.FileStatus != Constant.FILE_OK)
                 {
                     ret.RemoveAt(ret.Count - 1);
                 }

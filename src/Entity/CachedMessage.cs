@@ -17,7 +17,7 @@ namespace DiskQueue.Entity
         /// <summary>
         /// 文件状态， 0为正常读取文件中数据， 其余为文件处理中状态
         /// </summary>
-        public int FileStatus { get; set; } = 0;
+        public int FileStatus { get; set; } = Constant.FILE_OK;
 
         public int getPackTotalLen()
         {

@@ -270,8 +270,8 @@ namespace DiskQueue.Entity
 
         private void setFull()
         {
-            // Same value as FILE_WRITEOVER. Any positive status means no more appends.
-            writeInt(Constant.STATUS_POS, 1);
+            // Any positive status means no more appends.
+            writeInt(Constant.STATUS_POS, Constant.FILE_WRITEOVER);
         }
 
 
