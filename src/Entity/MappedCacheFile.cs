@@ -92,7 +92,7 @@ namespace DiskQueue.Entity
                     // to long, so the two forms match.
                     if (checkSum != CommonUtil.CheckSum(contentByts))
                     {
-                        //场景2-校验失败
+                        //校验失败
                         status = Constant.MSG_STATUS_CHECKSUMERR;
                     }
 

@@ -191,8 +191,7 @@ namespace DiskQueue.Util
         internal static int GetFileCount(DirectoryInfo? cacheDirectoryInfo)
         {
             // Counts every file, zipped or not.
-            int ret = cacheDirectoryInfo == null ? 0 : cacheDirectoryInfo.EnumerateFiles().Count();
-            return ret;
+            return cacheDirectoryInfo == null ? 0 : cacheDirectoryInfo.EnumerateFiles().Count();
         }
 
         /// <summary>
