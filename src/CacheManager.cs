@@ -207,8 +207,7 @@ namespace DiskQueue
             {
                 foreach (CachedMessage msg in successCaches)
                 {
-                    // Setting the status here means a batch counts as done as soon as it is
-                    // pulled, before the caller has deserialised it.
+                    // DiskQueue.Pull calls this only after the batch is deserialised.
                     msg.Status = Constant.MSG_STATUS_DEALED;
                     int flag = readingFile.SetStatus(msg);
                     // Once the segment is full and every stored message has been counted as dealt
